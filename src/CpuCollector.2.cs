@@ -112,10 +112,6 @@ namespace Torritix.TechHub.Plugins
                 // Gives "0" -> "Cpu_0" and "_Total" -> "Cpu_total"; the key must match ToCpuName
                 // of the WMI DeviceID, e.g. "CPU0" -> "Cpu_0".
                 string cpuName = $"Cpu_{first.ToLower().TrimStart('_')}";
-                static string ToCpuName(string id)
-                {
-                    return string.IsNullOrEmpty(id) ? string.Empty : id.Replace("CPU", "Cpu_", StringComparison.OrdinalIgnoreCase);
-                }
                 // For "_Total" second is null, giving "Processor" with index -1.
                 var procName = $"Processor{second}";
                 int procIndex = Int32.TryParse(second, out int val) ? val : -1;
@@ -146,6 +142,10 @@ namespace Torritix.TechHub.Plugins
             // Rate counters such as "% Processor Time" need two samples, so a first sample is
             // taken and the thread waits 1 s before the first read.
             Thread.Sleep(FirstSampleTime);
+        }
+        internal static string ToCpuName(string id)
+        {
+            return string.IsNullOrEmpty(id) ? string.Empty : id.Replace("CPU", "Cpu_", StringComparison.OrdinalIgnoreCase);
         }
         private Dictionary<string, CpuDynamicData> GetAllCpuDynamicData()
         {

@@ -31,6 +31,7 @@ namespace Torritix.TechHub.Plugins
         /// <param name="agent">IAgent instance</param>
         public CpuCollector(IAgent agent) : base(LogId)
         {
+            _agent = agent;
         }
         /// <summary>
         /// OnStart
