@@ -80,8 +80,9 @@ namespace Torritix.TechHub.Plugins
             catch (Exception ex)
             {
                 this._log.Error(ex, "failed to get instance names of perf counters");
-                // Without instance names there is no counter to read; the query is dropped and the
-                // WMI device ids are logged for diagnosis.
+                // Without instance names there is no counter to read; the query is closed and
+                // dropped, and the WMI device ids are logged for diagnosis.
+                this._pcQuery.Dispose();
                 this._pcQuery = null;
                 try
                 {

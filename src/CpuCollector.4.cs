@@ -88,8 +88,9 @@ namespace Torritix.TechHub.Plugins
             // the explicit getters can handle NO_DATA/ read exceptions and warn the pertinent info., so no need to read non-functional perf counters every elapsed timeout
             if (failedCounter == PerfCounters.Count)
             {
-                // With no working counter the query is dropped, so CollectOSSystemPerf reports the
-                // datatype as unavailable.
+                // With no working counter the query is closed and dropped, so CollectOSSystemPerf
+                // reports the datatype as unavailable.
+                this._osPerfQuery.Dispose();
                 this._osPerfQuery = null;
                 return;
             }
@@ -115,7 +116,7 @@ namespace Torritix.TechHub.Plugins
             // This datatype has a single item; a get-all request returns it as well.
             if (itemId.IsSpecific && itemId != OsPerfItemId)
             {
-                throw new ArgumentOutOfRangeException($"the item '{itemId}' does not exist");
+                throw new ArgumentOutOfRangeException(nameof(itemId), $"the item '{itemId}' does not exist");
             }
             if (this._osPerfQuery == null)
             {

@@ -117,7 +117,7 @@ namespace Torritix.TechHub.Plugins
             var query = wholeList.Where(item => item.ItemId == itemId);
             // Same rule as the other collectors: a specific ItemId must match at least one item,
             // while get-all may return an empty list.
-            if (!query.Any()) throw new ArgumentOutOfRangeException($"ItemId {itemId} is not found", nameof(itemId));
+            if (!query.Any()) throw new ArgumentOutOfRangeException(nameof(itemId), $"ItemId {itemId} is not found");
             return query.ToList();
         }
         #endregion
@@ -129,7 +129,7 @@ namespace Torritix.TechHub.Plugins
             // A specific ItemId with no matching socket is an error; get-all with no sockets
             // yields an empty list.
             if (itemId.IsSpecific && (!query.Any()))
-                throw new ArgumentOutOfRangeException($"{itemId}");
+                throw new ArgumentOutOfRangeException(nameof(itemId), $"{itemId}");
             // Each item takes its own UtcNow, so timestamps can differ slightly between sockets.
             return query.Select(i => new CollectionDatatypeItem<CpuStaticPowerData>(i.msg, i.itemId, DateTimeOffset.UtcNow))
                 .ToList();
@@ -141,7 +141,7 @@ namespace Torritix.TechHub.Plugins
         {
             var query = this.GetCpuDynamicPowerData(itemId);
             if (itemId.IsSpecific && (!query.Any()))
-                throw new ArgumentOutOfRangeException($"{itemId}");
+                throw new ArgumentOutOfRangeException(nameof(itemId), $"{itemId}");
             return query.Select(i => new CollectionDatatypeItem<CpuDynamicPowerData>(i.msg, i.itemId, DateTimeOffset.UtcNow))
                 .ToList();
         }

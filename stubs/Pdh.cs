@@ -4,7 +4,7 @@ using System.Diagnostics;
 
 namespace Torritix.TechHub.Common.Utilities
 {
-    public interface IPdhQuery
+    public interface IPdhQuery : IDisposable
     {
         string[] GetInstanceNames(string category);
         IPdhCounter CreateCounter(string category, string counter, string instance);
@@ -58,6 +58,11 @@ namespace Torritix.TechHub.Common.Utilities
             this._previous = this._current;
             this._current = new Sample(this._categories);
         }
+
+        /// <summary>
+        /// Closes the query: its samples are released, and its counters have no data to read.
+        /// </summary>
+        public void Dispose() => (this._previous, this._current) = (null, null);
 
         private sealed class Sample
         {

@@ -203,7 +203,8 @@ public class CpuCollectorTests : IDisposable
         var plugin = this.Start();
         foreach (var datatype in new[] { "CpuDynamicData", "CpuStaticInfo", "CpuStaticPowerData", "CpuDynamicPowerData", "OSSystemPerf" })
         {
-            Assert.Throws<ArgumentOutOfRangeException>(() => plugin.Collect(datatype, new ItemId("Cpu_9"), CancellationToken.None));
+            var error = Assert.Throws<ArgumentOutOfRangeException>(() => plugin.Collect(datatype, new ItemId("Cpu_9"), CancellationToken.None));
+            Assert.Equal("itemId", error.ParamName);
             Assert.NotEmpty(plugin.Collect(datatype, ItemId.All, CancellationToken.None));
         }
     }
