@@ -30,7 +30,7 @@ namespace Torritix.TechHub.Plugins
         const int FirstSampleTime = 1000;// milliseconds
         IPdhQuery? _pcQuery = null;
         private Dictionary<string, CpuMisc> _cpuMiscDataMap = new();// indexed by ItemId
-        record CpuMisc(int CupIndex, uint? CurrentClockSpeed, List<ProcessorMisc> Processors);
+        record CpuMisc(int CpuIndex, uint? CurrentClockSpeed, List<ProcessorMisc> Processors);
         private void OnStart_CpuDynamicData()
         {
             // Counters are built even without IPF, because utilization comes from PDH and not from
@@ -42,9 +42,9 @@ namespace Torritix.TechHub.Plugins
             {
                 // The IPF properties are only listed to the trace log; nothing here depends on the
                 // result.
-                var ipf_attributes = this._ipfClient.GetProperties(domain);
+                var ipfAttributes = this._ipfClient.GetProperties(domain);
                 List<string> messages = [$"data items supported at domain '{domain}':"];
-                foreach (var (name, type) in ipf_attributes)
+                foreach (var (name, type) in ipfAttributes)
                 {
                     messages.Add($"  {name}: {type}");
                 }
@@ -155,11 +155,7 @@ namespace Torritix.TechHub.Plugins
             // Each array element gives one core frequency, matched to ProcessorIndex by position;
             // elements with no readable frequency are dropped, which can shift later positions.
             var freqArray = this._ipfClient?.GetArray(domain, true, this._log)?
-                .Select(element =>
-                {
-                    var valueString = element.GetProperty("Frequency", true, this._log)?.AsType<uint>(true, this._log);
-                    return valueString;
-                })
+                .Select(element => element.GetProperty("Frequency", true, this._log)?.AsType<uint>(true, this._log))
                 .OfType<uint>().ToArray();
 
             // 2. refresh the data
@@ -183,7 +179,7 @@ namespace Torritix.TechHub.Plugins
                         PercentC3Time = p.Counters[2].ReadValue<ulong>(),
                         PercentIdleTime = p.Counters[3].ReadValue<ulong>(),
                         PercentProcessorTime = p.Counters[4].ReadValue<ulong>(),
-                        CurrentClockSpeedMHz = (kvp.Value.CupIndex == 0 && p.ProcessorIndex >= 0 && p.ProcessorIndex < (freqArray?.Length ?? 0)) ? freqArray?[p.ProcessorIndex] : default(uint?),
+                        CurrentClockSpeedMHz = (kvp.Value.CpuIndex == 0 && p.ProcessorIndex >= 0 && p.ProcessorIndex < (freqArray?.Length ?? 0)) ? freqArray?[p.ProcessorIndex] : default(uint?),
                     }));
                     return dynamicData;
                 }

@@ -156,16 +156,16 @@ namespace Torritix.TechHub.Plugins
                             msg.ConfigurableTdpLevel2 = cfg2.Value.PackageDtp * this._powerUnit;
                             msg.TdpRatioLevel2InMHz = cfg2.Value.DtpRatio * 100;
                         }
-                        if (GetValue(() => this._mmioTappReader.PackagePowerLimit) is var ckDynamicMmioPackagePowerLimit &&
-                            ckDynamicMmioPackagePowerLimit != null)
+                        if (GetValue(() => this._mmioTappReader.PackagePowerLimit) is var mmioPowerLimit &&
+                            mmioPowerLimit != null)
                         {
                             // IPF and MMIO limits take precedence; MMIO fills only the gaps.
                             if (!msg.PackagePowerLimit1.HasValue)
-                                msg.PackagePowerLimit1 = ckDynamicMmioPackagePowerLimit.Value.PackagePowerLimit1* this._powerUnit;
+                                msg.PackagePowerLimit1 = mmioPowerLimit.Value.PackagePowerLimit1* this._powerUnit;
                             if (!msg.PackagePowerLimit2.HasValue)
-                                msg.PackagePowerLimit2 = ckDynamicMmioPackagePowerLimit.Value.PackagePowerLimit2* this._powerUnit;
-                            msg.PackagePowerLimit1Enabled ??= ckDynamicMmioPackagePowerLimit.Value.PackagePowerLimit1Enabled;
-                            msg.PackagePowerLimit2Enabled ??= ckDynamicMmioPackagePowerLimit.Value.PackagePowerLimit2Enabled;
+                                msg.PackagePowerLimit2 = mmioPowerLimit.Value.PackagePowerLimit2* this._powerUnit;
+                            msg.PackagePowerLimit1Enabled ??= mmioPowerLimit.Value.PackagePowerLimit1Enabled;
+                            msg.PackagePowerLimit2Enabled ??= mmioPowerLimit.Value.PackagePowerLimit2Enabled;
                         }
                     }
                 });
@@ -231,9 +231,9 @@ namespace Torritix.TechHub.Plugins
             try
             {
                 // IPF provides very decent ways to read CPU power
-                var ipf_attributes = this._ipfClient.GetProperties(domain);
+                var ipfAttributes = this._ipfClient.GetProperties(domain);
                 List<string> messages = [$"data items supported at domain '{domain}':"];
-                foreach (var (name, type) in ipf_attributes)
+                foreach (var (name, type) in ipfAttributes)
                 {
                     messages.Add($"  {name}: {type}");
                 }

@@ -22,7 +22,7 @@ namespace Torritix.TechHub.Plugins
             var targetInstance = string.Empty;
             // Entries are enumerated in this order; _counterMap is keyed by PerfCounterIndex, so
             // lookups do not depend on position.
-            Dictionary<PerfCounterIndex, string> PerfCounters = new()// pay attention to the order of items
+            Dictionary<PerfCounterIndex, string> perfCounters = new()// pay attention to the order of items
             {
                 { PerfCounterIndex.ProcessorQueueLength, "Processor Queue Length"           },
                 { PerfCounterIndex.Threads, "Threads"                                       },
@@ -46,7 +46,7 @@ namespace Torritix.TechHub.Plugins
             // Each failed counter is counted; some failures trigger a diagnostic WMI read, and
             // failing every counter disables the query.
             int failedCounter = 0;
-            foreach (var (index, counterName) in PerfCounters)
+            foreach (var (index, counterName) in perfCounters)
             {
                 try
                 {
@@ -86,7 +86,7 @@ namespace Torritix.TechHub.Plugins
                 }
             }
             // the explicit getters can handle NO_DATA/ read exceptions and warn the pertinent info., so no need to read non-functional perf counters every elapsed timeout
-            if (failedCounter == PerfCounters.Count)
+            if (failedCounter == perfCounters.Count)
             {
                 // With no working counter the query is closed and dropped, so CollectOSSystemPerf
                 // reports the datatype as unavailable.
