@@ -307,10 +307,10 @@ namespace Torritix.TechHub.Plugins
                 return;
             // Raw register count times energy unit gives joules; a failed read gives null, which
             // resets that rate to null.
-            data.PlatformEnergy.Value = (float?)GetValue(() => this._msrTappReader.PlatformEnergyCounter) * this._energyUnit;
-            data.IACorePower.Value = (float?)GetValue(() => this._msrTappReader.Pp0EnergyStatus) * this._energyUnit;
-            data.GTCorePower.Value = (float?)GetValue(() => this._msrTappReader.Pp1EnergyStatus) * this._energyUnit;
-            data.PackagePower.Value = (float?)GetValue(() => this._msrTappReader.PkgEnergyStatus) * this._energyUnit;
+            data.PlatformEnergy.Value = GetValue(() => this._msrTappReader.PlatformEnergyCounter) * this._energyUnit;
+            data.IACorePower.Value = GetValue(() => this._msrTappReader.Pp0EnergyStatus) * this._energyUnit;
+            data.GTCorePower.Value = GetValue(() => this._msrTappReader.Pp1EnergyStatus) * this._energyUnit;
+            data.PackagePower.Value = GetValue(() => this._msrTappReader.PkgEnergyStatus) * this._energyUnit;
         }
     }
 }

@@ -69,14 +69,14 @@ namespace Torritix.TechHub.Plugins
                     var p = wmi.FirstOrDefault() ?? throw new Exception($"WMI Win32_PerfFormattedData_PerfOS_System returns 0 object");
                     var osPerf = new OSSystemPerf()
                     {
-                        ProcessorQueueLength = (ulong)p.GetValueOrDefault("ProcessorQueueLength", default(uint?) ?? 0),
-                        Threads = (ulong)p.GetValueOrDefault("Threads", default(uint?) ?? 0),
-                        Processes = (ulong)p.GetValueOrDefault("Processes", default(uint?) ?? 0),
-                        SystemUpTimeInSeconds = p.GetValueOrDefault("SystemUpTime", default(ulong?)?? 0),
-                        FileReadBytesPerSec = p.GetValueOrDefault("FileReadBytesPerSec", default(ulong?)??0),
-                        FileReadOperationsPerSec = (ulong)p.GetValueOrDefault("FileReadOperationsPerSec", default(UInt32?) ?? 0),
-                        FileWriteBytesPerSec = p.GetValueOrDefault("FileWriteBytesPerSec", default(ulong?) ?? 0),
-                        FileWriteOperationsPerSec = (ulong)p.GetValueOrDefault("FileWriteOperationsPerSec", default(UInt32?) ?? 0),
+                        ProcessorQueueLength = p.GetValueOrDefault("ProcessorQueueLength", 0u),
+                        Threads = p.GetValueOrDefault("Threads", 0u),
+                        Processes = p.GetValueOrDefault("Processes", 0u),
+                        SystemUpTimeInSeconds = p.GetValueOrDefault("SystemUpTime", 0ul),
+                        FileReadBytesPerSec = p.GetValueOrDefault("FileReadBytesPerSec", 0ul),
+                        FileReadOperationsPerSec = p.GetValueOrDefault("FileReadOperationsPerSec", 0u),
+                        FileWriteBytesPerSec = p.GetValueOrDefault("FileWriteBytesPerSec", 0ul),
+                        FileWriteOperationsPerSec = p.GetValueOrDefault("FileWriteOperationsPerSec", 0u),
                     };
                     this._log.Debug($"OSSystemPerf from WMI Win32_PerfFormattedData_PerfOS_System: {JsonConvert.SerializeObject(osPerf.ToExpandoObject())}");
                 }
@@ -126,14 +126,14 @@ namespace Torritix.TechHub.Plugins
             var osPerfResult = new List<CollectionDatatypeItem<OSSystemPerf>>();
             osPerfResult.Add(new CollectionDatatypeItem<OSSystemPerf>(new OSSystemPerf()
             {
-                ProcessorQueueLength = this.ReadValue<UInt32>(PerfCounterIndex.ProcessorQueueLength)?? default(ulong?),
-                Threads = (ulong?)this.ReadValue<UInt32>(PerfCounterIndex.Threads),
-                Processes = (ulong?)this.ReadValue<UInt32>(PerfCounterIndex.Processes),
+                ProcessorQueueLength = this.ReadValue<UInt32>(PerfCounterIndex.ProcessorQueueLength),
+                Threads = this.ReadValue<UInt32>(PerfCounterIndex.Threads),
+                Processes = this.ReadValue<UInt32>(PerfCounterIndex.Processes),
                 SystemUpTimeInSeconds = this.ReadValue<UInt64>(PerfCounterIndex.SystemUpTime),
                 FileReadBytesPerSec = this.ReadValue<UInt64>(PerfCounterIndex.FileReadBytesPerSec),
-                FileReadOperationsPerSec = (ulong?)this.ReadValue<UInt32>(PerfCounterIndex.FileReadOperationsPerSec),
+                FileReadOperationsPerSec = this.ReadValue<UInt32>(PerfCounterIndex.FileReadOperationsPerSec),
                 FileWriteBytesPerSec = this.ReadValue<UInt64>(PerfCounterIndex.FileWriteBytesPerSec),
-                FileWriteOperationsPerSec = (ulong?)this.ReadValue<UInt32>(PerfCounterIndex.FileWriteOperationsPerSec),
+                FileWriteOperationsPerSec = this.ReadValue<UInt32>(PerfCounterIndex.FileWriteOperationsPerSec),
             },
                 OsPerfItemId,
                 DateTimeOffset.UtcNow));

@@ -10,7 +10,7 @@ using Torritix.TechHub.Sdk.Common.Identifiers;
 
 namespace Torritix.TechHub.Plugins
 {
-    [DtpPlugin("{84f09267-20fc-4db2-9423-b47f13676b39}", "Cpu Collector Plugin", "Collect CPU static and dynamic information")]
+    [DtpPlugin(Id, Name, Description)]
     [PluginRequires(Id = "{e61d6670-ae2c-4219-b2e8-d7aca45a8efe}", Version = "1.0.0.0")]
     public partial class CpuCollector : BaseCollectorPlugin
     {
